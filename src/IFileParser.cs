@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using System.Data;
+
+namespace TelraLin.DataManager
+{
+    public interface IFileParser
+    {
+        /// <summary>
+        /// Returns the records under sourceDirectory as tables; the sequence may be lazy.
+        /// </summary>
+        IEnumerable<DataTable> GetFileData(string sourceDirectory);
+    }
+}
