@@ -134,9 +134,10 @@ namespace TelraLin.DataManager
             {
                 DataTable headerTable = reader.ReadChunk(0);
                 DataColumnCollection header = headerTable.Columns;
-                foreach (Field field in map.Fields.Where(f => !CSVUtil.CheckExistingDataTableColumn(headerTable, f.Column)))
+                Field missingColumn = map.Fields.FirstOrDefault(f => !CSVUtil.CheckExistingDataTableColumn(headerTable, f.Column));
+                if (missingColumn != null)
                 {
-                    throw new Exception("column '" + field.Column + "' is not in " + map.FilePath);
+                    throw new Exception("column '" + missingColumn.Column + "' is not in " + map.FilePath);
                 }
 
                 DataTable describeTable = General.ConvertJsonToDatatable(describe);
