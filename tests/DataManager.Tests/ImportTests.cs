@@ -130,5 +130,23 @@ namespace TelraLin.DataManager.Tests
                 Assert.EndsWith(message, run.Log.Trim());
             }
         }
+
+        [Theory]
+        [InlineData("insert", "contacts.csv", "Lead", "Last=LastName", "failed: the describe of Lead failed")]
+        [InlineData("insert", "contacts.csv", "Contact", "Name=LastName", "failed: column 'Name' is not in contacts.csv")]
+        [InlineData("insert", "missing.csv", "Contact", "Last=LastName", "failed: Could not find file")]
+        [InlineData("merge", "contacts.csv", "Contact", "Last=LastName", "failed: unknown action 'merge'")]
+        public void AFailedMapIsReportedAndTheNextMapRuns(string action, string file, string objectName, string field, string message)
+        {
+            using (TestRun run = new TestRun())
+            {
+                run.File("contacts.csv", Contacts);
+
+                Assert.Equal(1, run.Run(TestRun.Map(action, file, objectName, "", field) + TestRun.Map("insert", "contacts.csv", "Contact", "", "Last=LastName")));
+
+                Assert.Contains("[error] Error: map " + objectName + " (" + action + ") " + message, run.Log);
+                Assert.Equal(2, run.Query("SELECT Id FROM Contact LIMIT 200 OFFSET 0").Count);
+            }
+        }
     }
 }
