@@ -82,9 +82,9 @@ namespace TelraLin.DataManager
 
             private static string QuoteCsvValue(string value)
             {
-                // Quotes are doubled before HTML entities are decoded: a"b becomes "a""b", and
-                // &amp; becomes &.
-                return "\"" + WebUtility.HtmlDecode((value.Replace("\"", "\"\""))) + "\"";
+                // HTML entities are decoded before quotes are doubled: a"b and a&quot;b become
+                // "a""b", and &amp; becomes &.
+                return "\"" + WebUtility.HtmlDecode(value).Replace("\"", "\"\"") + "\"";
             }
 
             public static bool CheckExistingDataTableColumn(DataTable firstDt, string column)

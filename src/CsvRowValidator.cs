@@ -69,7 +69,7 @@ namespace TelraLin.DataManager
         /// One optional leading '+', then at most 40 characters from the class. ValidPhone strips
         /// spaces before matching.
         /// </summary>
-        private static readonly Regex PhoneRegex        = new Regex(@"^[+]{0,1}[0-9()-/]{0,40}$");
+        private static readonly Regex PhoneRegex        = new Regex(@"^[+]{0,1}[0-9()\-/]{0,40}$");
         /// <summary>
         /// Unicode "Other" category: control, format, private-use and unassigned characters. They
         /// are removed before the phone check.

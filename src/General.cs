@@ -47,7 +47,7 @@ namespace TelraLin.DataManager
             //on recupere les colonnes unique
             foreach (string r in rows)
             {
-                string[] parts = Regex.Split(r.Replace("{", "").Replace("}", ""), ",");
+                string[] parts = Regex.Split(r.Replace("{", "").Replace("}", ""), ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
 
                 foreach (string p in parts)
                 {
@@ -80,7 +80,7 @@ namespace TelraLin.DataManager
             //on boucle sur les lignes en splitant chaque element
             foreach (string r in rows)
             {
-                string[] parts = Regex.Split(r.Replace("{", "").Replace("}", ""), ",");
+                string[] parts = Regex.Split(r.Replace("{", "").Replace("}", ""), ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
                 DataRow dr = dt.NewRow();
 
 

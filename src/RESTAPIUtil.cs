@@ -309,7 +309,7 @@ namespace TelraLin.DataManager
                 // A lost connection is as bad as a 500 - the caller reads the XML
                 // response body, so fabricate a failure for every record.
                 reqXML = MarkAllRecordsFailed(reqXML, RecordElementName(dtDataRecords, objectName), "Response timeout");
-                response.Content = new StringContent(reqXML, System.Text.Encoding.UTF8, "application/json");
+                response.Content = new StringContent(reqXML, System.Text.Encoding.UTF8, "application/xml");
 
                 Console.WriteLine("Exception :");
                 Console.WriteLine(ex.Message);

@@ -101,6 +101,19 @@ namespace TelraLin.DataManager.Tests
         }
 
         [Fact]
+        public void AnEncodedQuoteIsDoubledInTheResultFile()
+        {
+            using (TestRun run = new TestRun())
+            {
+                run.File("contacts.csv", "Last\n\"O&quot;Hara\"\n");
+
+                Assert.Equal(0, run.Run(TestRun.Map("insert", "contacts.csv", "Contact", "", "Last=LastName")));
+
+                Assert.StartsWith("\"O\"\"Hara\";", File.ReadAllLines(Path.Combine(run.Dir, "out", "contacts_Results.csv"))[1]);
+            }
+        }
+
+        [Fact]
         public void AutoExitTakesANewTokenBeforeEachOneRowCall()
         {
             using (TestRun run = new TestRun())

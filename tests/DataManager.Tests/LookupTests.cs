@@ -1,3 +1,4 @@
+using System.Data;
 using System.Linq;
 using Xunit;
 
@@ -22,6 +23,15 @@ namespace TelraLin.DataManager.Tests
                     "E;Account: 'Acme (Corp)' cannot be looked up: it contains a parenthesis",
                 }, run.Csv("out/contacts_Errors.csv").Skip(1).Select(r => r[0] + ";" + r.Last()));
             }
+        }
+
+        [Fact]
+        public void DescribeValuesHoldingACommaStayWhole()
+        {
+            DataTable describe = General.ConvertJsonToDatatable("{\"APIName\":\"Contact\",\"Fields\":[{\"Name\":\"LastName\",\"Label\":\"Name, last\",\"ParentObject\":null},"
+                + "{\"Name\":\"AccountId\",\"Label\":\"Account, parent\",\"ParentObject\":\"Account\"}]}");
+
+            Assert.Equal(new[] { "Name, last;null", "Account, parent;Account" }, describe.Rows.Cast<DataRow>().Select(r => r["Label"] + ";" + r["ParentObject"]));
         }
 
         [Fact]
