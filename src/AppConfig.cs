@@ -84,11 +84,11 @@ namespace TelraLin.DataManager
                                 string valueString = string.Empty;
                                 if (code != null)
                                 {
-                                    codeString = code.Value.ToString();
+                                    codeString = code.Value;
                                 }
                                 if (value != null)
                                 {
-                                    valueString = value.Value.ToString();
+                                    valueString = value.Value;
                                 }
                                 // An entry is kept when either its key or its value is non-empty,
                                 // so an entry with only a value is stored under the empty-string
@@ -165,11 +165,11 @@ namespace TelraLin.DataManager
                                     string apiNameStr = string.Empty;
                                     if (name != null)
                                     {
-                                        nameStr = name.Value.ToString();
+                                        nameStr = name.Value;
                                     }
                                     if (apiName != null)
                                     {
-                                        apiNameStr = apiName.Value.ToString();
+                                        apiNameStr = apiName.Value;
                                     }
                                     // A Field element with neither Column nor APIColumn, or with
                                     // no attributes at all, is dropped.
@@ -225,7 +225,6 @@ namespace TelraLin.DataManager
         {
             // Returns an empty string when the path or key is null or empty, when the file is
             // missing, or when the key is absent. The file is read again on every call.
-            string getValue = string.Empty;
             if (!string.IsNullOrEmpty(filePath) && !string.IsNullOrEmpty(key))
             {
                 Dictionary<string, string> dcitionarySetting = AppConfig.GetDataManagerConfig(filePath);
@@ -238,7 +237,7 @@ namespace TelraLin.DataManager
                         return val;
                 }
             }
-            return getValue;
+            return string.Empty;
         }
     }
 }

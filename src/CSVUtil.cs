@@ -18,16 +18,13 @@ namespace TelraLin.DataManager
             /// </summary>
             public static DataTable GetObjectDataTable(DataTable objectDataTable, Dictionary<string, string> similarFields, List<string> allFields)
             {
-                DataTable objectTable = new DataTable();
-                objectTable = objectDataTable.Copy();
+                DataTable objectTable = objectDataTable.Copy();
 
-                Dictionary<string, string> linkerFields = new Dictionary<string, string>();
                 foreach (KeyValuePair<string, string> item in similarFields)
                 {
                     if (objectDataTable.Columns.Contains(item.Key))
                     {
                         objectTable.Columns[item.Key].ColumnName = item.Value;
-                        linkerFields.Add(item.Key, item.Value);
                     }
                 }
 
@@ -91,10 +88,10 @@ namespace TelraLin.DataManager
             {
                 if (firstDt.Columns != null)
                 {
-                    foreach (var col in firstDt.Columns)
+                    foreach (DataColumn col in firstDt.Columns)
                     {
                         // Column names are compared case-insensitively.
-                        if (((DataColumn)col).ColumnName.ToLower() == column.ToLower())
+                        if (col.ColumnName.ToLower() == column.ToLower())
                         {
                             return true;
                         }

@@ -95,8 +95,7 @@ namespace TelraLin.DataManager
             List<string> result = new List<string>();
 
             // There is no quoting, so a tab inside a value always splits it.
-            string[] temp = input.Split('\t');
-            foreach (string value in temp)
+            foreach (string value in input.Split('\t'))
             {
                 result.Add(value);
             }

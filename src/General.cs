@@ -57,7 +57,6 @@ namespace TelraLin.DataManager
                         // idx - 1 cuts the closing quote of the key. For "Id":"5", idx is 4 and
                         // the key is "Id before the quotes are removed.
                         string key = p.Substring(0, idx - 1);
-                        string value = p.Substring(idx + 1);
                         if (!FieldsList.Contains(key))
                         {
                             FieldsList.Add(key.Replace("\"", ""));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TelraLin.DataManager;
 
 namespace TelraLin.DataManager
 {

@@ -41,11 +41,11 @@ namespace TelraLin.DataManager
 
             try
             {
-                var form = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>
+                var form = new List<KeyValuePair<string, string>>
                 {
-                    new System.Collections.Generic.KeyValuePair<string, string>("grant_type", "client_credentials"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("client_id", clientId),
-                    new System.Collections.Generic.KeyValuePair<string, string>("client_secret", clientSecret)
+                    new KeyValuePair<string, string>("grant_type", "client_credentials"),
+                    new KeyValuePair<string, string>("client_id", clientId),
+                    new KeyValuePair<string, string>("client_secret", clientSecret)
                 };
 
                 // The credentials go both in the form body and as a Basic header, so the server
@@ -155,7 +155,7 @@ namespace TelraLin.DataManager
             // current setting untouched.
             if (strProtocol.Trim().ToLower() == "https")
             {
-                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
         }
 
@@ -260,7 +260,7 @@ namespace TelraLin.DataManager
             {
                 foreach (DataColumn dc in dtDataRecords.Columns)
                 {
-                    if (dr[dc] == System.DBNull.Value) { dr[dc] = string.Empty; }
+                    if (dr[dc] == DBNull.Value) { dr[dc] = string.Empty; }
                 }
             }
 
@@ -309,7 +309,7 @@ namespace TelraLin.DataManager
                 // A lost connection is as bad as a 500 - the caller reads the XML
                 // response body, so fabricate a failure for every record.
                 reqXML = MarkAllRecordsFailed(reqXML, RecordElementName(dtDataRecords, objectName), "Response timeout");
-                response.Content = new StringContent(reqXML, System.Text.Encoding.UTF8, "application/xml");
+                response.Content = new StringContent(reqXML, Encoding.UTF8, "application/xml");
 
                 Console.WriteLine("Exception :");
                 Console.WriteLine(ex.Message);
