@@ -78,13 +78,13 @@ namespace TelraLin.DataManager
                         {
                             if (node.Attributes != null && node.Attributes.Count > 0)
                             {
-                                XmlAttribute code = node.Attributes["key"];
+                                XmlAttribute key = node.Attributes["key"];
                                 XmlAttribute value = node.Attributes["value"];
-                                string codeString = string.Empty;
+                                string keyString = string.Empty;
                                 string valueString = string.Empty;
-                                if (code != null)
+                                if (key != null)
                                 {
-                                    codeString = code.Value;
+                                    keyString = key.Value;
                                 }
                                 if (value != null)
                                 {
@@ -93,9 +93,9 @@ namespace TelraLin.DataManager
                                 // An entry is kept when either its key or its value is non-empty,
                                 // so an entry with only a value is stored under the empty-string
                                 // key.
-                                if (codeString != string.Empty || valueString != string.Empty)
+                                if (keyString != string.Empty || valueString != string.Empty)
                                 {
-                                    res.Add(codeString, valueString);
+                                    res.Add(keyString, valueString);
                                 }
                             }
                         }
@@ -220,19 +220,19 @@ namespace TelraLin.DataManager
         /// </summary>
         /// <param name="filePath">the file Path where we need to search the Key/value ( DataManagerConfigPath )</param>
         /// <param name="key">The key searched</param>
-        /// <returns>The val corresponding of the cle</returns>
+        /// <returns>The value of the key</returns>
         public static string SearchDataManagerConfig(string filePath, string key)
         {
             // Returns an empty string when the path or key is null or empty, when the file is
             // missing, or when the key is absent. The file is read again on every call.
             if (!string.IsNullOrEmpty(filePath) && !string.IsNullOrEmpty(key))
             {
-                Dictionary<string, string> dcitionarySetting = AppConfig.GetDataManagerConfig(filePath);
-                if (dcitionarySetting.Keys.Count > 0)
+                Dictionary<string, string> settings = AppConfig.GetDataManagerConfig(filePath);
+                if (settings.Keys.Count > 0)
                 {
                     // Matching is case-sensitive. For a missing key FirstOrDefault returns the
                     // default pair, whose Value is null, hence the null check below.
-                    string val = dcitionarySetting.FirstOrDefault(x => x.Key == key).Value;
+                    string val = settings.FirstOrDefault(x => x.Key == key).Value;
                     if (val != null)
                         return val;
                 }

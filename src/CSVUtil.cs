@@ -37,7 +37,7 @@ namespace TelraLin.DataManager
             /// columns list sets the output order, and columns absent from the table are written
             /// empty. Encoding.Default is the system ANSI code page.
             /// </summary>
-            public static void WriteResultRows(DataTable rows, string csvFile, string csvDelimter, IList<string> columns, bool createFile)
+            public static void WriteResultRows(DataTable rows, string csvFile, string csvDelimiter, IList<string> columns, bool createFile)
             {
                 StringBuilder lines = new StringBuilder();
 
@@ -45,7 +45,7 @@ namespace TelraLin.DataManager
                 {
                     lines.AppendLine(
                         string.Join(
-                            csvDelimter,
+                            csvDelimiter,
                             columns.Select(column => QuoteCsvValue(column))
                         )
                     );
@@ -59,7 +59,7 @@ namespace TelraLin.DataManager
                     {
                         lines.AppendLine(
                             string.Join(
-                                csvDelimter,
+                                csvDelimiter,
                                 columns.Select(
                                     column => QuoteCsvValue(rows.Columns.Contains(column) ? row[column].ToString() : string.Empty)
                                 )

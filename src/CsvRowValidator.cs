@@ -539,19 +539,19 @@ namespace TelraLin.DataManager
             }
 
             // The flag stays true only while every check passes, and it is returned as the result.
-            bool isMalformed = true;
+            bool isValid = true;
 
             // fr_FR accepts only ',' as the decimal separator, and every other locale only '.'.
             if (locale == LOCALE_FR_FR)
             {
                 if (fieldData.Contains("."))
                 {
-                    isMalformed = false;
+                    isValid = false;
                 }
             }
             else if (fieldData.Contains(","))
             {
-                isMalformed = false;
+                isValid = false;
             }
 
             // A lone separator fails. Only the two parts around the first separator are checked
@@ -559,14 +559,14 @@ namespace TelraLin.DataManager
             // must parse as int, so integers above 2147483647 fail.
             if (fieldData == "." || fieldData == ",")
             {
-                isMalformed = false;
+                isValid = false;
             }
             else if (fieldData.Contains("."))
             {
                 string[] values = fieldData.Split('.');
                 if (!AllDigits(values[0]) || !AllDigits(values[1]))
                 {
-                    isMalformed = false;
+                    isValid = false;
                 }
             }
             else if (fieldData.Contains(","))
@@ -574,15 +574,15 @@ namespace TelraLin.DataManager
                 string[] values = fieldData.Split(',');
                 if (!AllDigits(values[0]) || !AllDigits(values[1]))
                 {
-                    isMalformed = false;
+                    isValid = false;
                 }
             }
             else if (!int.TryParse(fieldData, out _))
             {
-                isMalformed = false;
+                isValid = false;
             }
 
-            if (isMalformed)
+            if (isValid)
             {
                 // Cached on the description. Example: Length 5 and DecimalPlaces 2 give
                 // ^[0-9]{0,5}(\.[0-9]{0,2})?$, so "12345.67" passes and "123456" fails. A missing
@@ -599,11 +599,11 @@ namespace TelraLin.DataManager
                 // locale above.
                 if (!field.NumberRegexDot.IsMatch(fieldData) && !field.NumberRegexComma.IsMatch(fieldData))
                 {
-                    isMalformed = false;
+                    isValid = false;
                 }
             }
 
-            return isMalformed;
+            return isValid;
         }
 
         private static bool AllDigits(string text)

@@ -21,7 +21,7 @@ namespace TelraLin.DataManager
         {
             bool firstLineOfChunk     = true;
             int  chunkRowCount        = 0;
-            int  _chunkRowLimit       = 200;
+            int  chunkRowLimit        = 200;
             DataTable dataTable       = null;
             string columnData         = null;
             bool firstLineOfFile      = true;
@@ -48,7 +48,7 @@ namespace TelraLin.DataManager
 
                         AddRow(dataTable, line);
 
-                        if (++chunkRowCount == _chunkRowLimit)
+                        if (++chunkRowCount == chunkRowLimit)
                         {
                             firstLineOfChunk = true;
                             chunkRowCount = 0;

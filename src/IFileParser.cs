@@ -6,8 +6,8 @@ namespace TelraLin.DataManager
     public interface IFileParser
     {
         /// <summary>
-        /// Returns the records under sourceDirectory as tables; the sequence may be lazy.
+        /// Returns the records of the file sourceFileFullName as tables; the sequence may be lazy.
         /// </summary>
-        IEnumerable<DataTable> GetFileData(string sourceDirectory);
+        IEnumerable<DataTable> GetFileData(string sourceFileFullName);
     }
 }

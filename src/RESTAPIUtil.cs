@@ -270,7 +270,7 @@ namespace TelraLin.DataManager
             // renamed to "Data" below.
             dataSet.Tables.Add(dtDataRecords);
 
-            string jasonRecord = string.Empty;
+            string sentXML = string.Empty;
             string reqXML = string.Empty;
 
             using (StringWriter sw = new StringWriter())
@@ -278,12 +278,12 @@ namespace TelraLin.DataManager
                 dtDataRecords.WriteXml(sw, true);
                 // The copy sent in the request has its line breaks removed. reqXML keeps them
                 // because MarkAllRecordsFailed inserts text laid out with CRLF.
-                jasonRecord = sw.ToString().Replace("NewDataSet", "Data").Replace("\r\n", string.Empty);
+                sentXML = sw.ToString().Replace("NewDataSet", "Data").Replace("\r\n", string.Empty);
                 reqXML = sw.ToString().Replace("NewDataSet", "Data"); 
             }
 
             // The body is a JSON string literal whose value is the whole XML document.
-            string jsonString = JsonConvert.SerializeObject(jasonRecord);
+            string jsonString = JsonConvert.SerializeObject(sentXML);
 
             SetSecurityProtocol(strProtocol);
 
