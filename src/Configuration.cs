@@ -15,6 +15,6 @@ namespace TelraLin.DataManager
     {
         [XmlElement("Mappings")]
         public MapCollection mappings { get; set; }
-    #endregion
     }
+    #endregion
 }
